@@ -1,0 +1,8 @@
+namespace SolviLix.Platform.ScriptRunner.Types
+{
+	public class FileContent
+	{
+		public string Path { get; set; }
+		public byte[] Content { get; set; }
+	}
+}
