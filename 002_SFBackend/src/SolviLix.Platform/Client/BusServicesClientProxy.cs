@@ -3,8 +3,8 @@ namespace SolviLix.Platform.Client
     using Microsoft.ServiceFabric.Actors;
     using Microsoft.ServiceFabric.Services.Client;
     using Microsoft.ServiceFabric.Services.Remoting.Client;
-    using Microsoft.WindowsAzure.Storage;
-    using Microsoft.WindowsAzure.Storage.Blob;
+    using Microsoft.Azure.Storage;
+    using Microsoft.Azure.Storage.Blob;
     using SolviLix.Platform.Base.Types.Exceptions;
     using SolviLix.Platform.Client.ObjectsBrowser;
     using SolviLix.Platform.Common;
@@ -92,10 +92,10 @@ namespace SolviLix.Platform.Client
                 a => new SfApplicationInfo()
                 {
                     ApplicationName = a.ApplicationName?.ToString(),
-                    ApplicationStatus = a.ApplicationStatus,
+                    ApplicationStatus = (SfApplicationStatus)a.ApplicationStatus,
                     ApplicationTypeName = a.ApplicationTypeName,
                     ApplicationTypeVersion = a.ApplicationTypeVersion,
-                    HealthState = a.HealthState
+                    HealthState = (SfHealthState)a.HealthState
                 });
 
             return new PagedResultList<SfApplicationInfo>(res, apps?.ContinuationToken);
@@ -109,10 +109,10 @@ namespace SolviLix.Platform.Client
                 a => new SfApplicationInfo()
                 {
                     ApplicationName = a.ApplicationName?.ToString(),
-                    ApplicationStatus = a.ApplicationStatus,
+                    ApplicationStatus = (SfApplicationStatus)a.ApplicationStatus,
                     ApplicationTypeName = a.ApplicationTypeName,
                     ApplicationTypeVersion = a.ApplicationTypeVersion,
-                    HealthState = a.HealthState
+                    HealthState = (SfHealthState)a.HealthState
                 });
 
             return new PagedResultList<SfApplicationInfo>(res, null)
@@ -249,10 +249,10 @@ namespace SolviLix.Platform.Client
                 var lst = svcs?.Where(s => s.ServiceTypeName == _hostServiceType)
                                 .Select(s => new SfNodeHostServiceInfo()
                                     {
-                                        HealthState = s.HealthState,
+                                        HealthState = (SfHealthState)s.HealthState,
                                         ServiceManifestVersion = s.ServiceManifestVersion,
                                         ServiceUri = s.ServiceName.ToString(),
-                                        ServiceStatus = s.ServiceStatus,
+                                        ServiceStatus = (SfServiceStatus)s.ServiceStatus,
                                         ServiceTypeName = s.ServiceTypeName
                                     });
                 resLst.AddRange(lst);

@@ -24,7 +24,7 @@ namespace SolviLix.Platform.Base.Backup
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     ZipArchiveEntry fileInArchive =
-                        archive.CreateEntry(fl, System.IO.Compression.CompressionLevel.Fastest);
+                        archive.CreateEntry(Path.GetRelativePath(folderPath, fl), System.IO.Compression.CompressionLevel.Fastest);
                     using (Stream entryStream = fileInArchive.Open())
                         using (FileStream fileStream = File.OpenRead(fl))
                             await fileStream.CopyToAsync(entryStream, _bufferSize, cancellationToken);

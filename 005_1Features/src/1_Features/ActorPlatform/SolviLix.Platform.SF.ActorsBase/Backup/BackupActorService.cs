@@ -10,7 +10,7 @@ using SolviLix.Platform.SF.ActorsBase.ActorContracts;
 using SolviLix.Platform.Common.Backup;
 using System.IO;
 using System.Linq;
-using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.Azure.Storage.Blob;
 using SolviLix.Platform.Base.Backup;
 using SolviLix.Platform.Base.Types.Exceptions;
 

@@ -1,9 +1,9 @@
 using SolviLix.Platform.Base.Types.Configuration;
-using Microsoft.WindowsAzure.Storage;
+using Microsoft.Azure.Storage;
 using System;
 using System.Collections.Generic;
 using SolviLix.Platform.Common.Backup;
-using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.Azure.Storage.Blob;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 using System.Threading;

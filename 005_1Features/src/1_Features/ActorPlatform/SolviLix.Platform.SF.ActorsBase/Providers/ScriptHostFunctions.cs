@@ -84,7 +84,7 @@ namespace SolviLix.Platform.SF.ActorsBase.Providers
                     string key = message["key"] as string;
                     string val = message["value"] as string;
 
-                    return await _actor.StateManager.AddOrUpdateStateAsync(key, val, (k, v) => v);
+                    return await _actor.StateManager.AddOrUpdateStateAsync(key, val, (k, v) => val);
                 };
             }
         }

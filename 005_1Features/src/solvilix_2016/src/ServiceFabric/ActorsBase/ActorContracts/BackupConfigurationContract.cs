@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using Microsoft.WindowsAzure.Storage;
+using Microsoft.Azure.Storage;
 using SolviLix.Platform.Base.Types.Configuration;
 
 namespace SolviLix.Platform.SF.ActorsBase.ActorContracts
