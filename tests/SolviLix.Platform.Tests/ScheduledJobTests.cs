@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics.Tracing;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using SolviLix.Platform.Common;
+using SolviLix.Platform.Common.Services;
+using SolviLix.Platform.SF.ActorsBase.Interfaces;
+using Xunit;
+
+namespace SolviLix.Platform.Tests
+{
+    [Collection("Cluster")]
+    public class ScheduledJobTests
+    {
+        private const string CountingScript = @"
+            let n = 0;
+            try { n = Number(await this.getState('n')); } catch (e) { }
+            await this.saveState('n', n + 1);
+            const d = await this.getServiceDescriptor();
+            await this.saveState('id', d.Descriptor.ServiceID);
+            await this.saveState('greeting', global.greeting);
+            console.log('output that is not part of the exchange');
+            return n + 1;";
+
+        private readonly ClusterFixture _cluster;
+
+        public ScheduledJobTests(ClusterFixture cluster)
+        {
+            _cluster = cluster;
+        }
+
+        [Fact]
+        public async Task JobRunsItsScriptWithTheApplicationModulesOnEachReminder()
+        {
+            var id = "job-" + Guid.NewGuid().ToString("N");
+            var configuration = new
+            {
+                ScheduledServices = new[] { new { ServiceID = id, ServiceName = id, Job = new { JobScript = CountingScript, JobSchedule = new { IntervalSeconds = 1 } } } }
+            };
+            var zip = ClusterFixture.Zip(new Dictionary<string, string>
+            {
+                ["configuration.json"] = JsonConvert.SerializeObject(configuration),
+                ["scripts/lib/greeting.js"] = "global.greeting = 'hello from a module';"
+            });
+            var form = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "config.zip" }, { new StringContent(ClusterFixture.AppUri), "platformAppUri" } };
+            (await _cluster.Api.PostAsync("api/config/uploadzip", form)).EnsureSuccessStatusCode();
+            var serviceID = "ScheduledServiceActor:" + id;
+            await _cluster.PostAsync("api/srvmanager/startbussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+
+            var actor = ClusterFixture.Actor(serviceID);
+            var runs = await ClusterFixture.WaitForAsync(() => actor.GetSerializedStateValue("n"), n => int.Parse(n ?? "0") >= 3);
+            Assert.True(int.Parse(runs) >= 3);
+            Assert.Equal(serviceID, await actor.GetSerializedStateValue("id"));
+            Assert.Equal("hello from a module", await actor.GetSerializedStateValue("greeting"));
+
+            var svc = await _cluster.ScheduledServiceAsync(serviceID);
+            Assert.Equal("Success", (string)svc["data"]["serviceStatus"]["lastResult"]);
+            Assert.Equal("Running", (string)svc["data"]["serviceStatus"]["status"]);
+            await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+        }
+
+        [Fact]
+        public async Task FailingJobReportsItsErrorAndKeepsItsSchedule()
+        {
+            var serviceID = (string)(await _cluster.CreateScheduledServiceAsync("fail-" + Guid.NewGuid().ToString("N"),
+                "await this.saveState('runs', 'x' + ((await this.getState('runs').catch(() => '')) || '')); throw new Error('job failed on purpose');"))["data"];
+
+            var runs = await ClusterFixture.WaitForAsync(() => ClusterFixture.Actor(serviceID).GetSerializedStateValue("runs"), r => r?.Length >= 2);
+            Assert.Equal("xx", runs.Substring(0, 2));
+            var status = (await _cluster.ScheduledServiceAsync(serviceID))["data"]["serviceStatus"];
+            Assert.Equal("Failure", (string)status["lastResult"]);
+            Assert.Equal("job failed on purpose", (string)status["lastError"]);
+            Assert.Equal("Running", (string)status["status"]);
+            await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+        }
+
+        [Fact]
+        public async Task ObservableActorListsReadsAndSavesStateAndDescribesItself()
+        {
+            var serviceID = (string)(await _cluster.CreateScheduledServiceAsync("observed-" + Guid.NewGuid().ToString("N"), "return 1;", intervalSeconds: 3600))["data"];
+            var actor = ClusterFixture.Actor(serviceID);
+
+            await actor.SaveSerializedStateValue("custom", "{\"a\":1}");
+            var keys = await actor.GetStateKeys();
+            Assert.Contains("custom", keys);
+            Assert.Contains(keys, k => k.StartsWith("~LastStatus~"));
+            Assert.Equal("{\"a\":1}", await actor.GetSerializedStateValue("custom"));
+            Assert.Null(await actor.GetSerializedStateValue("missing"));
+            var status = (await actor.GetSerializedStateValue(keys.Single(k => k.StartsWith("~LastStatus~")))).Deserialize<ServiceOperationalStatus>();
+            Assert.Equal(ServiceStatus.Running, status.Status);
+
+            var definition = await actor.GetActorDefinition();
+            Assert.True(definition.IsRemindable);
+            Assert.Equal("Persisted", definition.StatePersistence);
+            Assert.Equal("ScheduledServiceActor", definition.ActorServiceName);
+            Assert.Contains(typeof(IPlatformBusServiceActor).FullName, definition.ActorInterfaces);
+            Assert.Contains(typeof(IObservableActor).FullName, definition.ActorInterfaces);
+            await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+        }
+
+        [Fact]
+        public async Task EventSourcesCarryTheActorServiceAndScriptLogs()
+        {
+            using (var listener = new PlatformListener())
+            {
+                var serviceID = (string)(await _cluster.CreateScheduledServiceAsync("logged-" + Guid.NewGuid().ToString("N"),
+                    "await this.logInfo({ said: 'hello' }); console.warn('careful');"))["data"];
+
+                var events = await ClusterFixture.WaitForAsync(() => Task.FromResult(listener.Events.ToList()),
+                    e => e.Any(x => x.EventSource.Name == "SolviLix.Platform.ScheduledScriptEvents" && x.Level == EventLevel.Warning && Payload(x, "serviceID") == serviceID));
+
+                var info = events.First(e => e.EventSource.Name == "SolviLix.Platform.ScheduledScriptEvents" && e.Level == EventLevel.Informational && Payload(e, "serviceID") == serviceID);
+                Assert.Equal("{\"said\":\"hello\"}", Payload(info, "message"));
+                Assert.Equal(serviceID, Payload(info, "actorId"));
+                Assert.Equal(ClusterFixture.AppUri, Payload(info, "applicationName"));
+                Assert.Contains(events, e => e.EventSource.Name == "SolviLix.Platform.ScheduledScriptEvents" && Payload(e, "message") == "\"careful\"");
+                Assert.Contains(events, e => e.EventSource.Name == "SolviLix.Platform.Actor" && Payload(e, "actorId") == serviceID
+                    && Payload(e, "message").Contains("Job updated and scheduled."));
+                Assert.Contains(events, e => e.EventSource.Name == "SolviLix.Platform.ManagerService" && Payload(e, "message").Contains(serviceID));
+                await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+            }
+        }
+
+        private static string Payload(EventWrittenEventArgs e, string name)
+        {
+            var i = e.PayloadNames?.IndexOf(name) ?? -1;
+            return i < 0 ? null : e.Payload[i]?.ToString();
+        }
+
+        private sealed class PlatformListener : EventListener
+        {
+            public readonly ConcurrentQueue<EventWrittenEventArgs> Events = new ConcurrentQueue<EventWrittenEventArgs>();
+
+            protected override void OnEventSourceCreated(EventSource eventSource)
+            {
+                if (eventSource.Name.StartsWith("SolviLix.Platform")) EnableEvents(eventSource, EventLevel.Verbose);
+            }
+
+            protected override void OnEventWritten(EventWrittenEventArgs eventData)
+            {
+                Events.Enqueue(eventData);
+            }
+        }
+    }
+}
