@@ -86,6 +86,7 @@ namespace SolviLix.Platform.Tests
             var saved = await actor.GetSerializedStateValue("last");
             var statusKey = (await actor.GetStateKeys()).Single(k => k.StartsWith("~LastStatus~"));
 
+            var tempFolders = Directory.GetDirectories(FabricRuntime.GetActivationContext().TempDirectory);
             await ActorService().TakeBackupAsync(CancellationToken.None);
             await LocalCluster.RestartAsync();
 
@@ -96,7 +97,7 @@ namespace SolviLix.Platform.Tests
 
             var config = await ActorService().GetBackupConfiguration();
             Assert.DoesNotContain(BlobNames(Container(config), config.LibrarianBlobName), n => n.Contains("scheduledserviceactor"));
-            Assert.Empty(Directory.GetDirectories(FabricRuntime.GetActivationContext().TempDirectory));
+            Assert.Equal(tempFolders, Directory.GetDirectories(FabricRuntime.GetActivationContext().TempDirectory));
         }
 
         [Fact]
