@@ -2,11 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.Tracing;
+using System.Fabric;
+using System.Fabric.Description;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Microsoft.ServiceFabric.Services.Runtime;
 using SolviLix.Platform.Common;
+using SolviLix.Platform.SF.ActorsBase;
 using SolviLix.Platform.Common.Services;
 using SolviLix.Platform.SF.ActorsBase.Interfaces;
 using Xunit;
@@ -122,6 +126,36 @@ namespace SolviLix.Platform.Tests
                     && Payload(e, "message").Contains("Job updated and scheduled."));
                 Assert.Contains(events, e => e.EventSource.Name == "SolviLix.Platform.ManagerService" && Payload(e, "message").Contains(serviceID));
                 await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+            }
+        }
+
+        [Fact]
+        public async Task ListeningServiceEventSourcesCarryTheServiceContext()
+        {
+            using (var listener = new PlatformListener())
+            {
+                var opened = new TaskCompletionSource<StatelessServiceContext>();
+                await ServiceRuntime.RegisterServiceAsync("Tests.ListeningProbeType", context =>
+                {
+                    opened.TrySetResult(context);
+                    return new StatelessService(context);
+                });
+                var serviceName = new Uri(ClusterFixture.AppUri + "/ListeningProbe");
+                var fabricClient = new FabricClient();
+                await fabricClient.ServiceManager.CreateServiceAsync(new StatelessServiceDescription
+                {
+                    ApplicationName = new Uri(ClusterFixture.AppUri), ServiceName = serviceName, ServiceTypeName = "Tests.ListeningProbeType", InstanceCount = 1
+                });
+                var probe = await opened.Task;
+
+                PlatformStatelessServiceEventSource.Current.WarningMessage(probe, new { Message = "listening" });
+                PlatformStatelessScriptEventSource.Current.ScriptError(probe, "script failed");
+
+                var service = listener.Events.Single(e => e.EventSource.Name == "SolviLix.Platform.ListeningService" && Payload(e, "serviceName") == serviceName.ToString());
+                Assert.Equal((EventLevel.Warning, "{\"Message\":\"listening\"}"), (service.Level, Payload(service, "message")));
+                var script = listener.Events.Single(e => e.EventSource.Name == "SolviLix.Platform.ListeningScriptEvents" && Payload(e, "serviceName") == serviceName.ToString());
+                Assert.Equal((EventLevel.Error, "\"script failed\"", ClusterFixture.AppUri), (script.Level, Payload(script, "message"), Payload(script, "applicationName")));
+                await fabricClient.ServiceManager.DeleteServiceAsync(new DeleteServiceDescription(serviceName));
             }
         }
 
