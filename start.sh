@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the back end on this machine: Azurite blob storage and the sign-in stand-in on 127.0.0.1,
 # then the program (the Service Fabric stand-in running the service manager, the GC manager and the
-# scheduled-service actors, and the Web Manager API on http://127.0.0.1:5080). Ctrl+C stops all.
+# scheduled-service actors and listening services, and the Web Manager API on http://127.0.0.1:5080).
+# Ctrl+C stops all.
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
 cd "$root"

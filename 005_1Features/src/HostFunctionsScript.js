@@ -1,5 +1,5 @@
-// Initialization function of a scheduled job script, run by EdgeScriptRunner through Edge.Func.
-// The job script replaces the ExternalScript line below and runs with the host functions as `this`
+// Initialization function of a scheduled job script (or a listening service's script), run by EdgeScriptRunner
+// through Edge.Func. The script replaces the ExternalScript line below and runs with the host functions as `this`
 // (declared in ScriptObjectFuncs.d.ts); its result is handed back as JSON.
 return function (hostFunctions, callback) {
     var call = function (func, arg) {

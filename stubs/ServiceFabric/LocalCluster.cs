@@ -44,6 +44,7 @@ namespace System.Fabric
         private static readonly Dictionary<string, Func<ServiceContext, object>> _factories = new Dictionary<string, Func<ServiceContext, object>>();
         private static readonly NodeContext _node = new NodeContext { NodeName = "_Node_0" };
         private static long _lastReplicaId;
+        private static readonly DiagnosticEvents _diagnosticEvents = new DiagnosticEvents();
 
         internal static CodePackageActivationContext ActivationContext { get; }
         internal static string ApplicationTypeVersion { get; }

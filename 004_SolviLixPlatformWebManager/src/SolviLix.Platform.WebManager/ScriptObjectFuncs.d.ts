@@ -1,5 +1,7 @@
 // Functions a scheduled job script can call on `this` (implemented by HostFunctionsScript.js).
 // The job script runs as the body of an async function: it may `await` and `return` its result.
+// A listening service's script gets the same functions, but its descriptor is a HostServiceDescriptorInfo
+// and saveState/getState reject: a listening service keeps no state.
 
 interface ScheduleDefinition {
     CronString: string;
@@ -24,6 +26,21 @@ interface ServiceDescriptor {
 
 interface ServiceDescriptorInfo {
     Descriptor: ServiceDescriptor;
+    CurrentAppVersion: string;
+}
+
+interface HostServiceDescriptor {
+    ServiceUri: string;
+    ServiceName: string;
+    GroupName: string;
+    InstanceCount: number;
+    RestartDelayMillisec: number;
+    MetadataJson: string;
+    ServiceScript: string;
+}
+
+interface HostServiceDescriptorInfo {
+    Descriptor: HostServiceDescriptor;
     CurrentAppVersion: string;
 }
 

@@ -47,6 +47,18 @@ namespace SolviLix.Platform.SF.Services
                 PlatformStatefulServiceEventSource.Current.ServiceHostInitializationFailed(e.ToString());
                 throw;
             }
+
+            try
+            {
+                await ServiceRuntime.RegisterServiceAsync("SolviLix.Platform.SF.NodeHostServiceType",
+                    context => new NodeHostService(context));
+                PlatformStatelessServiceEventSource.Current.ServiceTypeRegistered(Process.GetCurrentProcess().Id, typeof(NodeHostService).Name);
+            }
+            catch (Exception e)
+            {
+                PlatformStatelessServiceEventSource.Current.ServiceHostInitializationFailed(e.ToString());
+                throw;
+            }
         }
 
         public static IHost CreateWebHost(string[] args)
