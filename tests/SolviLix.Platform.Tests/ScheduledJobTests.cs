@@ -2,15 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.Tracing;
-using System.Fabric;
-using System.Fabric.Description;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Microsoft.ServiceFabric.Services.Runtime;
 using SolviLix.Platform.Common;
-using SolviLix.Platform.SF.ActorsBase;
 using SolviLix.Platform.Common.Services;
 using SolviLix.Platform.SF.ActorsBase.Interfaces;
 using Xunit;
@@ -130,32 +126,50 @@ namespace SolviLix.Platform.Tests
         }
 
         [Fact]
-        public async Task ListeningServiceEventSourcesCarryTheServiceContext()
+        public async Task ListeningServiceRunsItsScriptAgainAfterItsDelayUntilDisabled()
         {
             using (var listener = new PlatformListener())
             {
-                var opened = new TaskCompletionSource<StatelessServiceContext>();
-                await ServiceRuntime.RegisterServiceAsync("Tests.ListeningProbeType", context =>
+                var zip = ClusterFixture.Zip(new Dictionary<string, string>
                 {
-                    opened.TrySetResult(context);
-                    return new StatelessService(context);
+                    ["configuration.json"] = "{\"ScheduledServices\":[],\"ListeningServices\":[]}",
+                    ["scripts/lib/listener.js"] = "global.listenerGreeting = 'hi from a module';"
                 });
-                var serviceName = new Uri(ClusterFixture.AppUri + "/ListeningProbe");
-                var fabricClient = new FabricClient();
-                await fabricClient.ServiceManager.CreateServiceAsync(new StatelessServiceDescription
+                var form = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "config.zip" }, { new StringContent(ClusterFixture.AppUri), "platformAppUri" } };
+                (await _cluster.Api.PostAsync("api/config/uploadzip", form)).EnsureSuccessStatusCode();
+                var serviceUri = (string)(await _cluster.PostAsync("api/srvmanager/updatehostsvc", new
                 {
-                    ApplicationName = new Uri(ClusterFixture.AppUri), ServiceName = serviceName, ServiceTypeName = "Tests.ListeningProbeType", InstanceCount = 1
-                });
-                var probe = await opened.Task;
+                    appUri = ClusterFixture.AppUri,
+                    serviceInfo = new
+                    {
+                        serviceName = "Listener", instanceCount = 1, restartDelayMillisec = 1500,
+                        serviceScript = @"await this.saveState('k', 'v').catch(e => this.logWarning(e.message));
+                            await this.logInfo((await this.getServiceDescriptor()).Descriptor.ServiceName + ' ' + global.listenerGreeting);
+                            await new Promise(r => setTimeout(r, 500));
+                            throw new Error('listener failed on purpose');"
+                    }
+                }))["data"];
+                var request = new { appUri = ClusterFixture.AppUri, serviceID = serviceUri };
+                List<EventWrittenEventArgs> Logs() => listener.Events.Where(e => e.EventSource.Name == "SolviLix.Platform.ListeningScriptEvents"
+                    && Payload(e, "serviceName") == serviceUri).ToList();
 
-                PlatformStatelessServiceEventSource.Current.WarningMessage(probe, new { Message = "listening" });
-                PlatformStatelessScriptEventSource.Current.ScriptError(probe, "script failed");
+                await _cluster.PostAsync("api/srvmanager/enablehostsvc", request);
+                await ClusterFixture.WaitForAsync(() => Task.FromResult(Logs()), l => l.Any());
+                Assert.Equal("Running", (string)(await _cluster.ListeningServiceAsync(serviceUri))["data"]["serviceStatus"]["status"]);
+                Assert.Equal("\"Listener hi from a module\"", Payload(Logs().First(e => e.Level == EventLevel.Informational), "message"));
+                Assert.Contains(Logs(), e => e.Level == EventLevel.Warning && Payload(e, "message").Contains("stateless"));
 
-                var service = listener.Events.Single(e => e.EventSource.Name == "SolviLix.Platform.ListeningService" && Payload(e, "serviceName") == serviceName.ToString());
-                Assert.Equal((EventLevel.Warning, "{\"Message\":\"listening\"}"), (service.Level, Payload(service, "message")));
-                var script = listener.Events.Single(e => e.EventSource.Name == "SolviLix.Platform.ListeningScriptEvents" && Payload(e, "serviceName") == serviceName.ToString());
-                Assert.Equal((EventLevel.Error, "\"script failed\"", ClusterFixture.AppUri), (script.Level, Payload(script, "message"), Payload(script, "applicationName")));
-                await fabricClient.ServiceManager.DeleteServiceAsync(new DeleteServiceDescription(serviceName));
+                var runs = await ClusterFixture.WaitForAsync(() => Task.FromResult(Logs().Where(e => e.Level == EventLevel.Informational).ToList()), l => l.Count >= 2);
+                Assert.InRange((runs[1].TimeStamp - runs[0].TimeStamp).TotalMilliseconds, 1800, 10000);
+                var status = (await _cluster.ListeningServiceAsync(serviceUri))["data"]["serviceStatus"];
+                Assert.Equal(("Failure", "listener failed on purpose"), ((string)status["lastResult"], (string)status["lastError"]));
+
+                await _cluster.PostAsync("api/srvmanager/disablehostsvc", request);
+                Assert.Equal("Stopped", (string)(await _cluster.ListeningServiceAsync(serviceUri))["data"]["serviceStatus"]["status"]);
+                var logged = Logs().Count;
+                await Task.Delay(2500);
+                Assert.Equal(logged, Logs().Count);
+                await _cluster.PostAsync("api/srvmanager/deletehostsvc", request);
             }
         }
 
