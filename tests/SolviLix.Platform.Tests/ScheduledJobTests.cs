@@ -154,7 +154,7 @@ namespace SolviLix.Platform.Tests
                     && Payload(e, "serviceName") == serviceUri).ToList();
 
                 await _cluster.PostAsync("api/srvmanager/enablehostsvc", request);
-                await ClusterFixture.WaitForAsync(() => Task.FromResult(Logs()), l => l.Any());
+                await ClusterFixture.WaitForAsync(() => Task.FromResult(Logs()), l => l.Any(e => e.Level == EventLevel.Informational));
                 Assert.Equal("Running", (string)(await _cluster.ListeningServiceAsync(serviceUri))["data"]["serviceStatus"]["status"]);
                 Assert.Equal("\"Listener hi from a module\"", Payload(Logs().First(e => e.Level == EventLevel.Informational), "message"));
                 Assert.Contains(Logs(), e => e.Level == EventLevel.Warning && Payload(e, "message").Contains("stateless"));
