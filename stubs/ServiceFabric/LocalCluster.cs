@@ -1,11 +1,13 @@
 // STAND-IN: the in-process local cluster behind the Service Fabric stand-in (see Fabric.cs).
 // It reads ApplicationManifest.xml from the working directory, names the application
 // "fabric:/" + its type name less "Type", and runs one replica a partition of each service whose
-// type has been registered. State is kept in memory, so every replica opens empty (data loss).
+// type has been registered. Actor state is kept in memory by the replica, so every actor replica opens
+// empty (data loss); a partition's reliable collections stay with the partition while the cluster runs.
 using System.Collections.Generic;
 using System.Fabric.Description;
 using System.IO;
 using System.Linq;
+using Microsoft.ServiceFabric.Data;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -26,6 +28,7 @@ namespace System.Fabric
         public ServicePartitionInformation Information;
         public TaskCompletionSource<object> Ready = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
         public CancellationTokenSource Cancellation;
+        public IReliableStateManager StateManager = new ReliableStateManager();
     }
 
     internal sealed class ServiceEntry
@@ -157,6 +160,11 @@ namespace System.Fabric
             }
         }
 
+        internal static IReliableStateManager StateManagerOf(Guid partitionId)
+        {
+            lock (_sync) return _services.SelectMany(s => s.Partitions).First(p => p.Information.Id == partitionId).StateManager;
+        }
+
         /// <summary>Finds the partition of the service that holds the key and waits until its replica serves.</summary>
         internal static async Task<object> ResolveAsync(Uri serviceName, long? partitionKey)
         {
@@ -205,8 +213,10 @@ namespace System.Fabric
                 {
                     var replica = (IReplica)factory(context);
                     await replica.OpenReplicaAsync(cancellation.Token);
+                    // RunAsync starts as the replica begins to serve, as Service Fabric opens its listeners beside it
+                    var run = replica.RunReplicaAsync(cancellation.Token);
                     ready.TrySetResult(replica);
-                    await replica.RunReplicaAsync(cancellation.Token);
+                    await run;
                 }
                 catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
                 {

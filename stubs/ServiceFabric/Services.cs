@@ -2,6 +2,8 @@
 // in-process local cluster (see Fabric.cs). A remoting call reaches the replica of the partition that
 // holds the key; its arguments and result are copied as remoting would serialize them.
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Fabric;
 using System.Linq;
 using System.Reflection;
@@ -131,7 +133,12 @@ namespace Microsoft.ServiceFabric.Services.Runtime
 
     public class StatefulService : StatefulServiceBase
     {
-        public StatefulService(StatefulServiceContext serviceContext) : base(serviceContext) { }
+        public StatefulService(StatefulServiceContext serviceContext) : base(serviceContext)
+        {
+            StateManager = LocalCluster.StateManagerOf(serviceContext.PartitionId);
+        }
+
+        public IReliableStateManager StateManager { get; }
     }
 
     public class StatelessService : IReplica
@@ -176,6 +183,56 @@ namespace Microsoft.ServiceFabric.Data
 
         public bool HasValue { get; }
         public TValue Value { get; }
+    }
+
+    public interface IReliableState
+    {
+    }
+
+    public interface ITransaction : IDisposable
+    {
+        Task CommitAsync();
+    }
+
+    public interface IReliableStateManager
+    {
+        ITransaction CreateTransaction();
+
+        Task<T> GetOrAddAsync<T>(string name) where T : IReliableState;
+    }
+
+    /// <summary>
+    /// A partition's reliable collections. The local cluster keeps them with the partition, not with the replica,
+    /// so a replica that opens again (a restart, a failover) finds what its predecessor committed.
+    /// </summary>
+    internal sealed class ReliableStateManager : IReliableStateManager
+    {
+        private readonly ConcurrentDictionary<string, IReliableState> _states = new ConcurrentDictionary<string, IReliableState>();
+
+        public ITransaction CreateTransaction() => new Transaction();
+
+        public Task<T> GetOrAddAsync<T>(string name) where T : IReliableState
+        {
+            var type = typeof(Collections.ReliableDictionary<,>).MakeGenericType(typeof(T).GetGenericArguments());
+            return Task.FromResult((T)_states.GetOrAdd(name, _ => (IReliableState)Activator.CreateInstance(type)));
+        }
+    }
+
+    /// <summary>Applies its writes together when it commits; one that is not committed changes nothing.</summary>
+    internal sealed class Transaction : ITransaction
+    {
+        private static readonly object _commitLock = new object();
+
+        internal readonly List<Action> Writes = new List<Action>();
+
+        public Task CommitAsync()
+        {
+            lock (_commitLock) Writes.ForEach(w => w());
+            Writes.Clear();
+            return Task.CompletedTask;
+        }
+
+        public void Dispose() { }
     }
 
     public enum BackupOption { Full = 1, Incremental = 2 }
@@ -230,6 +287,36 @@ namespace Microsoft.ServiceFabric.Data
         public Task RestoreAsync(RestoreDescription restoreDescription)
         {
             return _service.RestoreStateAsync(restoreDescription.BackupFolderPath);
+        }
+    }
+}
+
+namespace Microsoft.ServiceFabric.Data.Collections
+{
+    public interface IReliableDictionary<TKey, TValue> : IReliableState
+    {
+        Task<ConditionalValue<TValue>> TryGetValueAsync(ITransaction tx, TKey key);
+
+        Task SetAsync(ITransaction tx, TKey key, TValue value);
+    }
+
+    /// <summary>Keeps each value serialized, as the replicator copies it.</summary>
+    internal sealed class ReliableDictionary<TKey, TValue> : IReliableDictionary<TKey, TValue>
+    {
+        private readonly ConcurrentDictionary<TKey, string> _values = new ConcurrentDictionary<TKey, string>();
+
+        public Task<ConditionalValue<TValue>> TryGetValueAsync(ITransaction tx, TKey key)
+        {
+            return Task.FromResult(_values.TryGetValue(key, out var json)
+                ? new ConditionalValue<TValue>(true, JsonConvert.DeserializeObject<TValue>(json))
+                : new ConditionalValue<TValue>(false, default));
+        }
+
+        public Task SetAsync(ITransaction tx, TKey key, TValue value)
+        {
+            var json = JsonConvert.SerializeObject(value);
+            ((Transaction)tx).Writes.Add(() => _values[key] = json);
+            return Task.CompletedTask;
         }
     }
 }

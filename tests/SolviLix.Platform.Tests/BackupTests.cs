@@ -94,6 +94,7 @@ namespace SolviLix.Platform.Tests
             var status = (await actor.GetSerializedStateValue(statusKey)).Deserialize<ServiceOperationalStatus>();
             Assert.Equal(ServiceStatus.Stopped, status.Status);
             Assert.Equal(ExecutionResult.Success, status.LastResult);
+            Assert.NotNull(await _cluster.ScheduledServiceAsync(serviceID)); // the service manager's replica opened again with it
 
             var config = await ActorService().GetBackupConfiguration();
             Assert.DoesNotContain(BlobNames(Container(config), config.LibrarianBlobName), n => n.Contains("scheduledserviceactor"));

@@ -93,6 +93,12 @@ namespace SolviLix.Platform.Tests
             });
         }
 
+        public async Task UploadZipAsync(Dictionary<string, string> entries)
+        {
+            var form = new MultipartFormDataContent { { new ByteArrayContent(Zip(entries)), "file", "config.zip" }, { new StringContent(AppUri), "platformAppUri" } };
+            (await Api.PostAsync("api/config/uploadzip", form)).EnsureSuccessStatusCode();
+        }
+
         public static IObservableActor Actor(string serviceID)
         {
             return ActorProxy.Create<IObservableActor>(new ActorId(serviceID), new Uri(AppUri + "/ScheduledServiceActor"));

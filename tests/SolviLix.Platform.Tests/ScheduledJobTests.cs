@@ -5,10 +5,16 @@ using System.Diagnostics.Tracing;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.ServiceFabric.Actors;
+using Microsoft.ServiceFabric.Services.Client;
+using Microsoft.ServiceFabric.Services.Remoting.Client;
 using Newtonsoft.Json;
 using SolviLix.Platform.Common;
 using SolviLix.Platform.Common.Services;
 using SolviLix.Platform.SF.ActorsBase.Interfaces;
+using SolviLix.Platform.SF.ActorsBase.Providers;
+using SolviLix.Platform.SF.ActorsBase.Services;
+using SolviLix.Platform.ScriptRunner;
 using Xunit;
 
 namespace SolviLix.Platform.Tests
@@ -41,14 +47,18 @@ namespace SolviLix.Platform.Tests
             {
                 ScheduledServices = new[] { new { ServiceID = id, ServiceName = id, Job = new { JobScript = CountingScript, JobSchedule = new { IntervalSeconds = 1 } } } }
             };
-            var zip = ClusterFixture.Zip(new Dictionary<string, string>
+            await _cluster.UploadZipAsync(new Dictionary<string, string>
             {
                 ["configuration.json"] = JsonConvert.SerializeObject(configuration),
                 ["scripts/lib/greeting.js"] = "global.greeting = 'hello from a module';"
             });
-            var form = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "config.zip" }, { new StringContent(ClusterFixture.AppUri), "platformAppUri" } };
-            (await _cluster.Api.PostAsync("api/config/uploadzip", form)).EnsureSuccessStatusCode();
             var serviceID = "ScheduledServiceActor:" + id;
+
+            // callers that ask for the files of a new version at the same time all get them
+            var manager = ServiceProxy.Create<IBusinessServiceManager>(new Uri(ClusterFixture.AppUri + "/SolviLix.Platform.SF.ServiceManager"), new ServicePartitionKey(new ActorId(serviceID).GetPartitionKey()));
+            var version = await manager.GetApplicationVersion();
+            var loads = Enumerable.Range(0, 8).Select(_ => new ScriptFilesProvider(new ScriptFileSourceManager(manager), TimeSpan.FromSeconds(10)).GetScriptFilesAsync(version));
+            Assert.All(await Task.WhenAll(loads), files => Assert.Equal(new[] { "../AppScriptFiles/Version_" + version + "/lib/greeting.js" }, files));
             await _cluster.PostAsync("api/srvmanager/startbussvc", new { appUri = ClusterFixture.AppUri, serviceID });
 
             var actor = ClusterFixture.Actor(serviceID);
@@ -75,6 +85,27 @@ namespace SolviLix.Platform.Tests
             Assert.Equal("Failure", (string)status["lastResult"]);
             Assert.Equal("job failed on purpose", (string)status["lastError"]);
             Assert.Equal("Running", (string)status["status"]);
+            await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+
+            // a job whose application's script files can't be written keeps its schedule too, and runs once they can
+            var id = "files-" + Guid.NewGuid().ToString("N");
+            var files = new Dictionary<string, string>
+            {
+                ["configuration.json"] = JsonConvert.SerializeObject(new { ScheduledServices = new[] { new { ServiceID = id, ServiceName = id, Job = new { JobScript = "return 1;", JobSchedule = new { IntervalSeconds = 1 } } } } }),
+                ["scripts/lib"] = "a file where the folder lib must be",
+                ["scripts/lib/module.js"] = "global.loaded = true;"
+            };
+            await _cluster.UploadZipAsync(files);
+            serviceID = "ScheduledServiceActor:" + id;
+            await _cluster.PostAsync("api/srvmanager/startbussvc", new { appUri = ClusterFixture.AppUri, serviceID });
+            status = (await ClusterFixture.WaitForAsync(() => _cluster.ScheduledServiceAsync(serviceID), s => (string)s["data"]["serviceStatus"]["lastResult"] == "Failure"))["data"]["serviceStatus"];
+            Assert.Contains("/lib", (string)status["lastError"]);
+
+            files.Remove("scripts/lib");
+            files["configuration.json"] = "{}";
+            await _cluster.UploadZipAsync(files);
+            status = (await ClusterFixture.WaitForAsync(() => _cluster.ScheduledServiceAsync(serviceID), s => (string)s["data"]["serviceStatus"]["lastResult"] == "Success"))["data"]["serviceStatus"];
+            Assert.Equal("Success", (string)status["lastResult"]);
             await _cluster.PostAsync("api/srvmanager/deletebussvc", new { appUri = ClusterFixture.AppUri, serviceID });
         }
 
@@ -130,13 +161,11 @@ namespace SolviLix.Platform.Tests
         {
             using (var listener = new PlatformListener())
             {
-                var zip = ClusterFixture.Zip(new Dictionary<string, string>
+                await _cluster.UploadZipAsync(new Dictionary<string, string>
                 {
                     ["configuration.json"] = "{\"ScheduledServices\":[],\"ListeningServices\":[]}",
                     ["scripts/lib/listener.js"] = "global.listenerGreeting = 'hi from a module';"
                 });
-                var form = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "config.zip" }, { new StringContent(ClusterFixture.AppUri), "platformAppUri" } };
-                (await _cluster.Api.PostAsync("api/config/uploadzip", form)).EnsureSuccessStatusCode();
                 var serviceUri = (string)(await _cluster.PostAsync("api/srvmanager/updatehostsvc", new
                 {
                     appUri = ClusterFixture.AppUri,

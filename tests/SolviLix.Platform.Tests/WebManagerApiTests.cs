@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Fabric;
+using System.Fabric.Description;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -49,6 +51,26 @@ namespace SolviLix.Platform.Tests
             var app = await _cluster.ClusterTreeAsync();
             Assert.Equal("SolviLix.Platform.BusinessServicesAppType", (string)app["data"]["applicationTypeName"]);
             Assert.Equal(new[] { "hostsvclist", "bussvclist" }, app["children"].Select(c => (string)c["type"]));
+
+            // Service Fabric services of the listening type that the manager holds no registration of are listed too
+            var fabric = new FabricClient();
+            var unregistered = new[] { AppUri + "/ListeningService:unregistered-1", AppUri + "/ListeningService:unregistered-2" };
+            foreach (var uri in unregistered)
+            {
+                await fabric.ServiceManager.CreateServiceAsync(new StatelessServiceDescription { ApplicationName = new Uri(AppUri), ServiceName = new Uri(uri),
+                    ServiceTypeName = "SolviLix.Platform.SF.NodeHostServiceType", InstanceCount = 1, PartitionSchemeDescription = new SingletonPartitionSchemeDescription() });
+            }
+            try
+            {
+                foreach (var uri in unregistered)
+                {
+                    Assert.Equal(uri, (string)(await _cluster.ListeningServiceAsync(uri))["data"]["healthStatus"]["serviceUri"]);
+                }
+            }
+            finally
+            {
+                foreach (var uri in unregistered) await fabric.ServiceManager.DeleteServiceAsync(new DeleteServiceDescription(new Uri(uri)));
+            }
         }
 
         [Fact]

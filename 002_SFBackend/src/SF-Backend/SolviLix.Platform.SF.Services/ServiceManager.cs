@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.ServiceFabric.Actors;
 using Microsoft.ServiceFabric.Actors.Client;
+using Microsoft.ServiceFabric.Data.Collections;
 using Microsoft.ServiceFabric.Services.Runtime;
 using SolviLix.Platform.Base.Types.Exceptions;
 using SolviLix.Platform.Common.Configuration;
@@ -21,10 +22,12 @@ namespace SolviLix.Platform.SF.Services
     /// <summary>
     /// Keeps the scheduled and listening services of its partition and the application's script files;
     /// hands scheduled services on to their actors and listening services to Service Fabric.
+    /// What it keeps is saved in a reliable dictionary, so a replica that takes over or opens again goes on with it.
     /// </summary>
     public class ServiceManager : StatefulService, IBusinessServiceManager
     {
         private const string HostServiceType = "SolviLix.Platform.SF.NodeHostServiceType";
+        private const string StateName = "ServiceManagerState";
 
         private readonly ConcurrentDictionary<string, ServiceInfo> _services = new ConcurrentDictionary<string, ServiceInfo>();
         private readonly ConcurrentDictionary<string, HostServiceInfo> _hostServices = new ConcurrentDictionary<string, HostServiceInfo>();
@@ -32,6 +35,7 @@ namespace SolviLix.Platform.SF.Services
         private ApplicationCommonData _commonData = new ApplicationCommonData { ScriptFiles = new List<ApplicationFile>() };
         private List<ApplicationFile> _customFiles = new List<ApplicationFile>();
         private string _appVersion = "0";
+        private readonly SemaphoreSlim _saveLock = new SemaphoreSlim(1, 1);
 
         public ServiceManager(StatefulServiceContext context)
             : base(context)
@@ -40,6 +44,57 @@ namespace SolviLix.Platform.SF.Services
 
         private string AppUrl => Context.CodePackageActivationContext.ApplicationName;
 
+        protected override async Task RunAsync(CancellationToken cancellationToken)
+        {
+            var store = await StateManager.GetOrAddAsync<IReliableDictionary<string, ManagerState>>(StateName);
+            using (var tx = StateManager.CreateTransaction())
+            {
+                var saved = await store.TryGetValueAsync(tx, StateName);
+                if (saved.HasValue)
+                {
+                    saved.Value.Services.ForEach(s => _services[s.Service.ServiceID] = s);
+                    saved.Value.HostServices.ForEach(s => _hostServices[s.Service.ServiceUri] = s);
+                    _commonData = saved.Value.CommonData;
+                    _customFiles = saved.Value.CustomFiles;
+                    _appVersion = saved.Value.AppVersion;
+                }
+            }
+        }
+
+        private async Task SaveStateAsync()
+        {
+            await _saveLock.WaitAsync();
+            try
+            {
+                var store = await StateManager.GetOrAddAsync<IReliableDictionary<string, ManagerState>>(StateName);
+                using (var tx = StateManager.CreateTransaction())
+                {
+                    await store.SetAsync(tx, StateName, new ManagerState
+                    {
+                        Services = _services.Values.ToList(),
+                        HostServices = _hostServices.Values.ToList(),
+                        CommonData = _commonData,
+                        CustomFiles = _customFiles,
+                        AppVersion = _appVersion
+                    });
+                    await tx.CommitAsync();
+                }
+            }
+            finally
+            {
+                _saveLock.Release();
+            }
+        }
+
+        private class ManagerState
+        {
+            public List<ServiceInfo> Services { get; set; }
+            public List<HostServiceInfo> HostServices { get; set; }
+            public ApplicationCommonData CommonData { get; set; }
+            public List<ApplicationFile> CustomFiles { get; set; }
+            public string AppVersion { get; set; }
+        }
+
         #region Application data
 
         public async Task UpdateConfiguration(ApplicationConfiguration appConfig, CancellationToken cancellationToken)
@@ -47,6 +102,7 @@ namespace SolviLix.Platform.SF.Services
             _commonData = new ApplicationCommonData { ScriptFiles = appConfig.ScriptFiles };
             _customFiles = appConfig.CustomFiles;
             _appVersion = DateTime.UtcNow.Ticks.ToString();
+            await SaveStateAsync();
             PlatformStatefulServiceEventSource.Current.InfoMessage(Context, new { Message = "Application configuration updated.", Version = _appVersion, CustomFiles = _customFiles.Count });
 
             foreach (var hostSrv in appConfig.ListeningServices)
@@ -78,6 +134,7 @@ namespace SolviLix.Platform.SF.Services
             _services.AddOrUpdate(service.ServiceID,
                 id => new ServiceInfo { Service = service },
                 (id, existing) => { existing.Service = service; return existing; });
+            await SaveStateAsync();
             PlatformStatefulServiceEventSource.Current.InfoMessage(Context, new { Message = "Scheduled service saved.", service.ServiceID, service.ServiceName });
 
             await HandOnToActorAsync(service);
@@ -92,6 +149,7 @@ namespace SolviLix.Platform.SF.Services
             }
 
             info.Service = service;
+            await SaveStateAsync();
             await HandOnToActorAsync(service);
             return ServiceOperationResult.Success();
         }
@@ -106,6 +164,7 @@ namespace SolviLix.Platform.SF.Services
             info.Service.RemovalRequested = true;
             await HandOnToActorAsync(info.Service);
             _services.TryRemove(serviceID, out _);
+            await SaveStateAsync();
             PlatformStatefulServiceEventSource.Current.InfoMessage(Context, new { Message = "Scheduled service deleted.", ServiceID = serviceID });
             return ServiceOperationResult.Success();
         }
@@ -150,6 +209,7 @@ namespace SolviLix.Platform.SF.Services
             {
                 info.Service.Job.StopRequested = stopRequested;
             }
+            await SaveStateAsync();
             await HandOnToActorAsync(info.Service);
             return ServiceOperationResult.Success();
         }
@@ -180,7 +240,7 @@ namespace SolviLix.Platform.SF.Services
                 uri => new HostServiceInfo { Service = service },
                 (uri, existing) => { existing.Service = service; return existing; });
             PlatformStatefulServiceEventSource.Current.InfoMessage(Context, new { Message = "Listening service registered.", service.ServiceUri, service.ServiceName });
-            return Task.CompletedTask;
+            return SaveStateAsync();
         }
 
         public Task<List<HostServiceInfo>> GetHostServicesListAsync(CancellationToken cancellationToken)
@@ -239,7 +299,7 @@ namespace SolviLix.Platform.SF.Services
         public Task DeleteHostServiceRegistrationAsync(string serviceUri)
         {
             _hostServices.TryRemove(serviceUri, out _);
-            return Task.CompletedTask;
+            return SaveStateAsync();
         }
 
         #endregion

@@ -214,7 +214,7 @@ namespace SolviLix.Platform.Client
             // update runtime status based on the SF services
             foreach (var hs in hostStates)
             {
-                var sf = sfServiceInfos.FirstOrDefault(s => s.ServiceUri == hs.HostNodeRegistration.Service.ServiceUri);
+                var sf = sfServiceInfos.FirstOrDefault(s => s.ServiceUri == hs.HostNodeRegistration.Service?.ServiceUri);
                 if (sf != null)
                 {
                     hs.SfServiceInfo = sf;
@@ -222,7 +222,7 @@ namespace SolviLix.Platform.Client
             }
 
             // Add all unregistered SF services, if any
-            var sfNotRegistered = sfServiceInfos.Where(s => !hostStates.Any(r => s.ServiceUri == r.HostNodeRegistration.Service.ServiceUri));
+            var sfNotRegistered = sfServiceInfos.Where(s => !hostStates.Any(r => s.ServiceUri == r.HostNodeRegistration.Service?.ServiceUri)).ToList();
             foreach (var nr in sfNotRegistered)
             {
                 hostStates.Add(new SfNodeHostState { SfServiceInfo = nr });

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using SolviLix.Platform.ScriptRunner.Types;
@@ -11,6 +12,7 @@ namespace SolviLix.Platform.ScriptRunner
 	{
 		private static readonly TimeSpan CycleDelay = TimeSpan.FromSeconds(1);
 		private static readonly TimeSpan OldDirsTimeSpan = TimeSpan.FromDays(1);
+		private static readonly SemaphoreSlim LoadLock = new SemaphoreSlim(1, 1);
 
 		private readonly IScriptFilesSource _serviceManager;
 		private readonly TimeSpan _timeout;
@@ -39,24 +41,34 @@ namespace SolviLix.Platform.ScriptRunner
 
 			var startTime = DateTime.UtcNow;
 
-			if (!await Task.Run(() => Directory.Exists(ready)))
+			// one caller at a time decides and loads: the others wait here, then find the ready folder
+			await LoadLock.WaitAsync();
+			try
 			{
-				if (Directory.Exists(loading))
-				{ // wait until ready folder appears or time to wait expired
-					while (!await Task.Run(() => Directory.Exists(ready)))
-					{
-						if (DateTime.UtcNow.Subtract(startTime) > _timeout)
-						{ // time to wait elapsed, other parallel instance probably stuck
-							await DirectoryDeleteAsync(loading);
-							await LoadFilesAsync(loading, ready, root);
+				if (!await Task.Run(() => Directory.Exists(ready)))
+				{
+					if (Directory.Exists(loading))
+					{ // wait until ready folder appears or time to wait expired
+						while (!await Task.Run(() => Directory.Exists(ready)))
+						{
+							if (DateTime.UtcNow.Subtract(startTime) > _timeout)
+							{ // time to wait elapsed, other parallel instance probably stuck
+								await DirectoryDeleteAsync(loading);
+								await LoadFilesAsync(loading, ready, root);
+								break;
+							}
+							await Task.Delay(CycleDelay);
 						}
-						await Task.Delay(CycleDelay);
+					}
+					else
+					{
+						await LoadFilesAsync(loading, ready, root);
 					}
 				}
-				else
-				{
-					await LoadFilesAsync(loading, ready, root);
-				}
+			}
+			finally
+			{
+				LoadLock.Release();
 			}
 
 			// create json structure composed of local file paths (to node 'require' file according to structure [relative path + file name])

@@ -37,7 +37,7 @@ namespace SolviLix.Platform.Common.Services
                 var trimmed = CronString.Trim();
                 var parseOptions = new CrontabSchedule.ParseOptions
                 {
-                    IncludingSeconds = trimmed.Split(new[] { ' ' }).Length >= 6
+                    IncludingSeconds = trimmed.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length >= 6
                 };
                 return CrontabSchedule.Parse(trimmed, parseOptions).GetNextOccurrence(now);
             }

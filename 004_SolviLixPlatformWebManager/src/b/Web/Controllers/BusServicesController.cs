@@ -117,7 +117,7 @@ namespace SolviLix.Platform.WebManager.Controllers
                     Children = g.OrderBy(s => s.HostNodeRegistration?.Service?.ServiceName ?? "")
                         .Select(s => new TreeNode
                         {
-                            Label = s.HostNodeRegistration?.Service.ServiceName,
+                            Label = s.HostNodeRegistration?.Service?.ServiceName,
                             ApplicationName = app.ApplicationName,
                             Data = ToHostServiceInfo(app.ApplicationName, s),
                             Type = "hostsrv",
@@ -137,7 +137,7 @@ namespace SolviLix.Platform.WebManager.Controllers
             var nhInfo = res?.SfServiceInfo;
 
             string srvName = svcDesc?.ServiceUri ?? nhInfo?.ServiceUri;
-            string shortName = srvName.Substring(appName.Length + 1);
+            string shortName = srvName?.Substring(appName.Length + 1);
 
             return new
             {
@@ -335,7 +335,7 @@ namespace SolviLix.Platform.WebManager.Controllers
             try
             {
                 var trimmed = rqst.CronString.Trim();
-                bool withSeconds = trimmed.Split(new[] { ' ' }).Length >= 6;
+                bool withSeconds = trimmed.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length >= 6;
                 var parseOptions = new CrontabSchedule.ParseOptions
                 {
                     IncludingSeconds = withSeconds

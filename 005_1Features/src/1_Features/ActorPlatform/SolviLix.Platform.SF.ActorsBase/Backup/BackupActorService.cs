@@ -114,12 +114,17 @@ namespace SolviLix.Platform.SF.ActorsBase.Backup
 
             //Restore actors state
             var restoreDescription = new RestoreDescription(tempLocation, RestorePolicy.Force);
-            await restoreCtx.RestoreAsync(restoreDescription);
+            try
+            {
+                await restoreCtx.RestoreAsync(restoreDescription);
+            }
+            finally
+            {
+                //Remove the restore location
+                Directory.Delete(tempLocation, true);
+            }
 
             //The only reason to reach this line is a successful restore
-            //Remove the restore location
-            Directory.Delete(tempLocation, true);
-
             //Reset active backup
             await blobMgr.ResetActiveBackupAsync(cancellationToken);
         }

@@ -190,6 +190,13 @@ namespace SolviLix.Platform.SF.ActorsBase.Actors
                 string exMsg = ex.GetBaseException().Message;
                 try
                 {
+                    // keep the job scheduled: the one-shot reminder is registered again only here
+                    var lastDescriptor = await GetDeserializedStateValueAsync<ServiceDescriptorInfo>(LastReceivedDescriptor);
+                    var job = lastDescriptor?.Descriptor?.Job;
+                    if (job != null && !job.StopRequested)
+                    {
+                        await UpdateReminder(job);
+                    }
                     await
                         ReportStatusAsync(serviceManager, ServiceStatus.Running,
                             new ScriptResult {Failed = true, ErrorMessage = exMsg}, DateTime.UtcNow, exMsg);
