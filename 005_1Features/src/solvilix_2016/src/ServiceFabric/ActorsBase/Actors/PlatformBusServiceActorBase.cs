@@ -190,7 +190,7 @@ namespace SolviLix.Platform.SF.ActorsBase.Actors
                 string exMsg = ex.GetBaseException().Message;
                 try
                 {
-                    // keep the job scheduled: the one-shot reminder is registered again only here
+                    // keep the job scheduled: its one-shot reminder has fired, and the run that registers the next one failed
                     var lastDescriptor = await GetDeserializedStateValueAsync<ServiceDescriptorInfo>(LastReceivedDescriptor);
                     var job = lastDescriptor?.Descriptor?.Job;
                     if (job != null && !job.StopRequested)
