@@ -7,12 +7,12 @@ using System.Collections.Generic;
 using System.Fabric.Description;
 using System.IO;
 using System.Linq;
-using Microsoft.ServiceFabric.Data;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Microsoft.ServiceFabric.Data;
 
 namespace System.Fabric
 {
