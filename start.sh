@@ -8,7 +8,7 @@ root="$(cd "$(dirname "$0")" && pwd)"
 cd "$root"
 [ -x node_modules/.bin/azurite-blob ] || npm ci --no-audit --no-fund
 dotnet build SolviLix.Platform.Backend.slnx -nologo -v q
-out="$root/002_SFBackend/src/SF-Backend/SolviLix.Platform.SF.Services/bin/Debug/net10.0"
+out="$root/src/SolviLix.Platform.SF.Services/bin/Debug/net10.0"
 trap 'kill $(jobs -p) 2>/dev/null; sleep 1; kill -9 $(jobs -p) 2>/dev/null || true' EXIT
 mkdir -p .azurite
 node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location .azurite --silent --skipApiVersionCheck &
