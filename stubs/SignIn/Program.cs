@@ -50,7 +50,7 @@ namespace SolviLix.Platform.SignIn
                 var form = await request.ReadFormAsync();
                 if (string.IsNullOrEmpty(clientId) || form["client_id"] != clientId)
                 {
-                    return Results.Json(new { error = "unauthorized_client" }, statusCode: 400);
+                    return Results.Json(new { error = "unauthorized_client" }, statusCode: StatusCodes.Status400BadRequest);
                 }
 
                 var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
